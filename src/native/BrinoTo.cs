@@ -139,10 +139,10 @@ internal static class BrinoTo
         }
         LogPdsTiming(totalTiming, "已非阻塞点击打开按钮");
 
-        WaitUntilWindowClosed(fileDialog, 10000);
+        if (!WaitUntilWindowClosed(fileDialog, 10000)) return Fail(18, "The file selection dialog did not accept the DXF path.");
         LogPdsTiming(totalTiming, "兼容路径文件窗口等待结束");
         var okButton = FindButton(importWindow, new[] { "确定", "OK", "Ok" });
-        if (okButton != null) InvokeElement(okButton);
+        if (!InvokeElement(okButton)) return Fail(15, "OK button of the PDS import dialog was not found or could not be clicked.");
         Thread.Sleep(700);
         pds = WaitForStablePdsWindow(pdsExe, pds, beforeIds, launchTimeUtc, 5000) ?? pds;
 
@@ -566,6 +566,7 @@ internal static class BrinoTo
                 try
                 {
                     if (child.Current.NativeWindowHandle == parentHandle) continue;
+                    if (child.Current.ProcessId != parentProcessId) continue;
                     var className = child.Current.ClassName ?? "";
                     var name = child.Current.Name ?? "";
                     bool looksLikeDialog = className == "#32770" ||
@@ -838,18 +839,19 @@ internal static class BrinoTo
         }
     }
 
-    private static void WaitUntilWindowClosed(AutomationElement window, int timeoutMs)
+    private static bool WaitUntilWindowClosed(AutomationElement window, int timeoutMs)
     {
         int handle = 0;
         try { handle = window.Current.NativeWindowHandle; }
-        catch { return; }
+        catch { return true; }
         var stopwatch = Stopwatch.StartNew();
         while (stopwatch.ElapsedMilliseconds < timeoutMs)
         {
-            try { if (AutomationElement.FromHandle(new IntPtr(handle)) == null) break; }
-            catch { break; }
+            try { if (AutomationElement.FromHandle(new IntPtr(handle)) == null) return true; }
+            catch { return true; }
             Thread.Sleep(150);
         }
+        return false;
     }
 
     private static Dictionary<string, string> ParseArguments(string[] args)
