@@ -560,8 +560,8 @@ internal static class BrinoTo
                 catch { }
             }
 
-            var descendants = AutomationElement.RootElement.FindAll(TreeScope.Children, Condition.TrueCondition);
-            foreach (AutomationElement child in descendants)
+            var children = AutomationElement.RootElement.FindAll(TreeScope.Children, Condition.TrueCondition);
+            foreach (AutomationElement child in children)
             {
                 try
                 {
