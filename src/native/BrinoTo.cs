@@ -768,7 +768,7 @@ internal static class BrinoTo
             try
             {
                 if (!edit.Current.IsEnabled) continue;
-                if (edit.Current.AutomationId == "1148") return edit; // Windows common-dialog file-name edit.
+                if (edit.Current.AutomationId == FileNameControlId.ToString()) return edit; // Windows common-dialog file-name edit.
                 fallback = edit;
             }
             catch { }
